@@ -126,6 +126,7 @@ namespace VVVV.Nodes
                 {
                     oculus.Dispose();
                     FLogger.Log(LogType.Debug, "Oculus:  Disposed:" + oculus.Disposed);
+                    hmd = null;
                 }
             }
 
@@ -250,7 +251,7 @@ namespace VVVV.Nodes
         {
             FLogger.Log(LogType.Debug, "Oculus:  Starting Initialization");
 
-            Wrap oculus = new Wrap();
+            oculus = new Wrap();
             string workingDirectory = System.IO.Directory.GetCurrentDirectory();
             // Switch the working directory to the plugin assembly's folder for Initialize only, so
             // anything resolved relative to the current directory is looked up next to the plugin.

@@ -190,4 +190,22 @@ public class NodeTests
         Assert.Equal(new[] { 0, 0, 0, 1.0 }, new[] { orientation.x, orientation.y, orientation.z, orientation.w });
         Assert.Equal(new[] { 0, 0, 0.0 }, new[] { position.x, position.y, position.z });
     }
+
+    [Fact]
+    public void DisablingReleasesTheHeadsetAndEnablingStartsAFreshOne()
+    {
+        var host = Enabled(1);
+        Vector4D first = host.Node.FOrientation[0];
+        host.Evaluate();
+        Vector4D last = host.Node.FOrientation[0];
+        host.Set("Enabled", 0);
+        host.Evaluate();
+        Assert.Equal("Debug: Oculus:  Disposed:True", host.Logger.Lines.Last());
+        host.Evaluate();
+        Assert.Equal(last, host.Node.FOrientation[0]);
+        host.Set("Enabled", 1);
+        host.Evaluate();
+        Assert.Equal(2, host.Logger.Lines.Count(line => line.EndsWith("Finished Initialization")));
+        Assert.Equal(first, host.Node.FOrientation[0]);
+    }
 }
