@@ -131,9 +131,9 @@ namespace VVVV.Nodes
             }
 
 
-            // Caps are re-sent only when one of the two pins changes. The defaults are applied
-            // once in InitializeDevice.
-            if (hmd != null && (FLowPersistence.IsChanged || FDynamicPrediction.IsChanged))
+            // Caps are re-sent when one of the two pins changes, or when Enabled does, so a device
+            // that InitializeDevice has just set to the defaults gets the pins' values.
+            if (hmd != null && (FLowPersistence.IsChanged || FDynamicPrediction.IsChanged || FEnabled.IsChanged))
             {
                 if (FLowPersistence[0] && FDynamicPrediction[0])
                 {
@@ -150,8 +150,13 @@ namespace VVVV.Nodes
                     hmd.SetEnabledCaps(OvrWrap.HmdCaps.DynamicPrediction);
                     FLogger.Log(LogType.Debug, "Oculus:  DynamicPrediction");
                 }
+                else
+                {
+                    hmd.SetEnabledCaps(OvrWrap.HmdCaps.None);
+                    FLogger.Log(LogType.Debug, "Oculus:  None");
+                }
             }
-            if (hmd != null && FEnablePositionalTracking.IsChanged)
+            if (hmd != null && (FEnablePositionalTracking.IsChanged || FEnabled.IsChanged))
             {
                 if (FEnablePositionalTracking[0])
                 {
@@ -206,15 +211,15 @@ namespace VVVV.Nodes
 
                 FOrientation.SliceCount = 1;
                 // Negating X and Y of the quaternion and Z of the position mirrors the pose along
-                // the Z axis. The same conversion is used for the camera poses below, so change
-                // all of them together.
+                // the Z axis. The same conversion is used for the velocity and the camera poses
+                // below, so change all of them together.
                 FOrientation[0] = new Vector4D(-p.Orientation.X, -p.Orientation.Y, p.Orientation.Z, p.Orientation.W);
 
                 FPosition.SliceCount = 1;
                 FPosition[0] = new Vector3D(p.Position.X, p.Position.Y, -p.Position.Z);
 
                 FLinearVelocity.SliceCount = 1;
-                FLinearVelocity[0] = ToVector3D(ts.HeadPose.LinearVelocity);
+                FLinearVelocity[0] = new Vector3D(ts.HeadPose.LinearVelocity.X, ts.HeadPose.LinearVelocity.Y, -ts.HeadPose.LinearVelocity.Z);
 
 
                 OVR.Posef p2 = ts.CameraPose;
@@ -332,12 +337,12 @@ namespace VVVV.Nodes
             FRenderScaleAndOffset.SliceCount = 4;
             // Each call overwrites the array, so its two entries must be copied out before the
             // next eye is queried.
-            hmd.GetRenderScaleAndOffset(eyeFov[0], recommenedTex0Size, eyeViewport[0], out useLessVar);
+            hmd.GetRenderScaleAndOffset(eyeFov[0], rtSize, eyeViewport[0], out useLessVar);
             FRenderScaleAndOffset[0] = ToVector2D(useLessVar[0]);
             FRenderScaleAndOffset[1] = ToVector2D(useLessVar[1]);
 
 
-            hmd.GetRenderScaleAndOffset(eyeFov[1], recommenedTex1Size, eyeViewport[1], out useLessVar);
+            hmd.GetRenderScaleAndOffset(eyeFov[1], rtSize, eyeViewport[1], out useLessVar);
             FRenderScaleAndOffset[2] = ToVector2D(useLessVar[0]);
             FRenderScaleAndOffset[3] = ToVector2D(useLessVar[1]);
 
@@ -363,8 +368,8 @@ namespace VVVV.Nodes
             FViewAdjust[0] = new Vector3D(eyeRenderDesc[0].ViewAdjust.X, eyeRenderDesc[0].ViewAdjust.Y, eyeRenderDesc[0].ViewAdjust.Z);
             FViewAdjust[1] = new Vector3D(eyeRenderDesc[1].ViewAdjust.X, eyeRenderDesc[1].ViewAdjust.Y, eyeRenderDesc[1].ViewAdjust.Z);
 
-            // These match the pins' default values, because the pin handlers in Evaluate only
-            // react to later changes.
+            // These match the pins' default values. The pin handlers in Evaluate then send the
+            // pins' own values, as Enabled has just changed.
             hmd.SetEnabledCaps(OvrWrap.HmdCaps.LowPersistence | OvrWrap.HmdCaps.DynamicPrediction);
             // Orientation, magnetometer yaw correction and position are requested. No caps are
             // marked as required.

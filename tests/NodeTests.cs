@@ -90,14 +90,15 @@ public class NodeTests
             AssertProjects(node.FProjectionMatrices[eye], eyeFov.y, -eyeFov.w, 100, 1, -1, 1);
         }
 
-        // Scale then offset for each eye: the top left of its fov lands at the start of its viewport,
-        // the right eye's one eye texture's width in.
+        // Scale then offset for each eye: its fov spans its half of the render target, top to bottom.
         Assert.Equal(4, node.FRenderScaleAndOffset.SliceCount);
         for (int eye = 0; eye < 2; eye++)
         {
             Vector2D scale = node.FRenderScaleAndOffset[eye * 2], offset = node.FRenderScaleAndOffset[eye * 2 + 1];
-            Assert.Equal(eye, -node.FEyeFov[eye].x * scale.x + offset.x, 4);
+            Assert.Equal(eye / 2.0, -node.FEyeFov[eye].x * scale.x + offset.x, 4);
+            Assert.Equal(eye / 2.0 + 0.5, node.FEyeFov[eye].y * scale.x + offset.x, 4);
             Assert.Equal(0, node.FEyeFov[eye].z * scale.y + offset.y, 4);
+            Assert.Equal(1, -node.FEyeFov[eye].w * scale.y + offset.y, 4);
         }
     }
 
@@ -137,7 +138,7 @@ public class NodeTests
             host.Evaluate();
             OVR.PoseStatef head = Tracked(frame + 1, points[frame].time).HeadPose;
             AssertMirroredAlongZ(head.ThePose, host.Node.FOrientation[0], host.Node.FPosition[0]);
-            Assert.Equal(new Vector3D(head.LinearVelocity.X, head.LinearVelocity.Y, head.LinearVelocity.Z), host.Node.FLinearVelocity[0]);
+            Assert.Equal(new Vector3D(head.LinearVelocity.X, head.LinearVelocity.Y, -head.LinearVelocity.Z), host.Node.FLinearVelocity[0]);
         }
     }
 
@@ -161,7 +162,9 @@ public class NodeTests
         host.Set("LowPersistence", 1);
         host.Set("DynamicPrediction", 0);
         host.Evaluate();
-        Assert.Equal(new[] { "Debug: Oculus:  DynamicPrediction", "Debug: Oculus:  LowPersistence" }, host.Logger.Lines.Skip(logged));
+        host.Set("LowPersistence", 0);
+        host.Evaluate();
+        Assert.Equal(new[] { "Debug: Oculus:  DynamicPrediction", "Debug: Oculus:  LowPersistence", "Debug: Oculus:  None" }, host.Logger.Lines.Skip(logged));
     }
 
     [Fact]
@@ -189,6 +192,9 @@ public class NodeTests
         Vector3D position = host.Node.FPosition[0];
         Assert.Equal(new[] { 0, 0, 0, 1.0 }, new[] { orientation.x, orientation.y, orientation.z, orientation.w });
         Assert.Equal(new[] { 0, 0, 0.0 }, new[] { position.x, position.y, position.z });
+        // Turned from the origin, the head sways along Z too, and its velocity points where it goes.
+        host.Evaluate();
+        Assert.Equal(Math.Sign(host.Node.FPosition[0].z), Math.Sign(host.Node.FLinearVelocity[0].z));
     }
 
     [Fact]
@@ -201,10 +207,14 @@ public class NodeTests
         host.Set("Enabled", 0);
         host.Evaluate();
         Assert.Equal("Debug: Oculus:  Disposed:True", host.Logger.Lines.Last());
+        host.Set("LowPersistence", 0);
+        host.Set("EnablePositionalTracking", 0);
         host.Evaluate();
         Assert.Equal(last, host.Node.FOrientation[0]);
         host.Set("Enabled", 1);
         host.Evaluate();
+        // The fresh headset gets the caps and tracking that the pins now hold.
+        Assert.Equal(new[] { "Debug: Oculus:  Finished Initialization", "Debug: Oculus:  DynamicPrediction", "Debug: Oculus:  Disable PositionalTracking" }, host.Logger.Lines.TakeLast(3));
         Assert.Equal(2, host.Logger.Lines.Count(line => line.EndsWith("Finished Initialization")));
         Assert.Equal(first, host.Node.FOrientation[0]);
     }

@@ -10,7 +10,7 @@ namespace OculusWrap
         public enum EyeType { Left, Right }
 
         [Flags]
-        public enum HmdCaps { LowPersistence = 1, DynamicPrediction = 2 }
+        public enum HmdCaps { None = 0, LowPersistence = 1, DynamicPrediction = 2 }
 
         [Flags]
         public enum TrackingCaps { None = 0, Orientation = 1, MagYawCorrection = 2, Position = 4 }
