@@ -15,7 +15,6 @@ namespace OculusWrap
 
         readonly OVR.Vector2f[] pixelsPerTanAngle;
         bool released;
-        OVR.HmdCaps enabledCaps;
         OVR.TrackingCaps trackingCaps;
         int frames;
         double originYaw, originX;
@@ -123,10 +122,10 @@ namespace OculusWrap
             }
         }
 
+        // The simulated display has no persistence or prediction to change.
         public void SetEnabledCaps(OVR.HmdCaps caps)
         {
             Live();
-            enabledCaps = caps;
         }
 
         // The simulated head offers every cap, so the required ones always hold.
