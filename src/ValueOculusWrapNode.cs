@@ -330,21 +330,21 @@ namespace VVVV.Nodes
             eyeViewport[1].Position = new OvrWrap.Vector2i((rtSize.Width + 1)/2, 0);
             eyeViewport[1].Size = eyeViewport[0].Size;
 
-            OvrWrap.Vector2f[] useLessVar = new OvrWrap.Vector2f[2];
+            OvrWrap.Vector2f[] scaleAndOffset = new OvrWrap.Vector2f[2];
 
             // Slices 0 and 1 hold the left eye's scale and offset; slices 2 and 3 hold the right
             // eye's.
             FRenderScaleAndOffset.SliceCount = 4;
             // Each call overwrites the array, so its two entries must be copied out before the
             // next eye is queried.
-            hmd.GetRenderScaleAndOffset(eyeFov[0], rtSize, eyeViewport[0], out useLessVar);
-            FRenderScaleAndOffset[0] = ToVector2D(useLessVar[0]);
-            FRenderScaleAndOffset[1] = ToVector2D(useLessVar[1]);
+            hmd.GetRenderScaleAndOffset(eyeFov[0], rtSize, eyeViewport[0], out scaleAndOffset);
+            FRenderScaleAndOffset[0] = ToVector2D(scaleAndOffset[0]);
+            FRenderScaleAndOffset[1] = ToVector2D(scaleAndOffset[1]);
 
 
-            hmd.GetRenderScaleAndOffset(eyeFov[1], rtSize, eyeViewport[1], out useLessVar);
-            FRenderScaleAndOffset[2] = ToVector2D(useLessVar[0]);
-            FRenderScaleAndOffset[3] = ToVector2D(useLessVar[1]);
+            hmd.GetRenderScaleAndOffset(eyeFov[1], rtSize, eyeViewport[1], out scaleAndOffset);
+            FRenderScaleAndOffset[2] = ToVector2D(scaleAndOffset[0]);
+            FRenderScaleAndOffset[3] = ToVector2D(scaleAndOffset[1]);
 
             FBackBufferSize.SliceCount = 1;
             FBackBufferSize[0] = new Vector2D(backBufferSize.Width, backBufferSize.Height);
@@ -401,7 +401,7 @@ namespace VVVV.Nodes
             FMeshIndices.SliceCount = indexData.Length;
             for (int i = 0; i < indexData.Length; i++)
             {
-                FMeshIndices[i] = (int)indexData[i];
+                FMeshIndices[i] = indexData[i];
             }
 
             // Each distortion vertex is flattened into 10 consecutive floats: screen position, the
