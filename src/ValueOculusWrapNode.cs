@@ -247,11 +247,6 @@ namespace VVVV.Nodes
             return new Vector2D(vector.X, vector.Y);
         }
 
-        Vector3D ToVector3D(OvrWrap.Vector3f vector)
-        {
-            return new Vector3D(vector.X, vector.Y, vector.Z);
-        }
-
         public void InitializeDevice()
         {
             FLogger.Log(LogType.Debug, "Oculus:  Starting Initialization");
